@@ -145,9 +145,9 @@ namespace tonegen
                         double b = 2 * around[2] + around[0] - (5 * around[1] + around[3]) / 2;
                         double c = (around[2] - around[0]) / 2;
                         double newPoint = ((a * f + b) * f + c) * f + around[1];
-                        // The cast truncates and does not clamp, so overshoot beyond the short
-                        // range wraps.
-                        upsample = (short)newPoint;
+                        // Overshoot beyond the short range is clamped before the cast truncates,
+                        // so it cannot wrap to the other sign.
+                        upsample = (short)Math.Clamp(newPoint, short.MinValue, short.MaxValue);
                     }
                     writer.Write(upsample);
                 }

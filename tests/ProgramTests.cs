@@ -101,6 +101,24 @@ namespace tonegen
         }
 
         [Fact]
+        public void FullScaleSquareHoldsItsSignWhenUpsampled()
+        {
+            short[] square = new short[64];
+            for (int i = 0; i < 64; i++)
+            {
+                square[i] = (short)(i < 32 ? 32767 : -32767);
+            }
+            string outFile = TempFile();
+            Run(WriteCycle(square), outFile);
+
+            short[] tables = ReadTables(outFile);
+            for (int i = 1; i < 100; i++)
+            {
+                Assert.Equal(32767, tables[i]);
+            }
+        }
+
+        [Fact]
         public void WrongArgumentCountPrintsUsageAndWritesNothing()
         {
             string outFile = TempFile();
