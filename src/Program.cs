@@ -124,7 +124,7 @@ namespace tonegen
                     {
                         double delta = index - point;
                         long neighbor = point + 1;
-                        double newPoint = delta * sourceTable[point] + (1 - delta) * sourceTable[neighbor];
+                        double newPoint = (1 - delta) * sourceTable[point] + delta * sourceTable[neighbor];
                         upsample = (short)newPoint;
                     }
                     else if (quality == Quality.Cubic)
