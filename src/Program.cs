@@ -22,7 +22,7 @@ namespace tonegen
                 return;
             }
 
-            BinaryReader srcTable = new BinaryReader(File.Open(args[0], FileMode.Open));
+            BinaryReader reader = new BinaryReader(File.Open(args[0], FileMode.Open));
             // Throws an exception if file doesn't exist.
             BinaryWriter writer = new BinaryWriter(File.Open(args[1], FileMode.Create));
 
@@ -36,7 +36,7 @@ namespace tonegen
             else
             {
                 // Two bytes per 16-bit sample.
-                sourceLen = srcTable.BaseStream.Length / 2;
+                sourceLen = reader.BaseStream.Length / 2;
             }
 
             Console.WriteLine("sourceLen: " + sourceLen);
@@ -46,7 +46,7 @@ namespace tonegen
             short[] buffer = new short[sourceLen * 2];
             for (int sample = 0; sample < sourceLen; sample++)
             {
-                buffer[sample] = srcTable.ReadInt16();
+                buffer[sample] = reader.ReadInt16();
                 buffer[sample + sourceLen] = buffer[sample];
             }
 
@@ -62,7 +62,7 @@ namespace tonegen
             WriteTable(writer, buffer, sourceLen, 12, Quality.Cubic);
             WriteTable(writer, buffer, sourceLen, 6, Quality.Cubic);
             writer.Close();
-            srcTable.Close();
+            reader.Close();
 
             Console.WriteLine("hit a key to continue...");
             Console.ReadKey();
