@@ -76,7 +76,7 @@ namespace tonegen
                 // Do low-pass filtering and downsampling
                 //
 
-                double decimateBy = (double)(sourceLen) / (double)(destSize);
+                double decimateBy = (double)sourceLen / destSize;
                 // Averaging window of about decimateBy samples: steps come from before firstSample
                 // and resteps from firstSample on. Example: sourceLen 6400, destSize 3200 gives
                 // decimateBy 2, steps 1, resteps 1.
@@ -113,7 +113,7 @@ namespace tonegen
                 for (int dest = 0; dest < destSize; dest++)
                 {
                     // Fractional source position; for 6400 from 3200 each step is 0.5.
-                    double index = dest * ((double)sourceLen / (double)destSize);
+                    double index = dest * ((double)sourceLen / destSize);
                     long point = (long)index;
                     short upsample = 0;
                     if (quality == Quality.Point)
